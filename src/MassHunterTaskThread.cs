@@ -16,6 +16,7 @@ using AgtVoyWklsEngLib;
 using AgtVoyAcgEngLib;
 
 using LOG_LEVEL = Biocius.BTIF.IComponent_ENUMS.LOG_LEVEL;
+using OPERATIONS = RFMassHunterS.RFMassHunterS.OPERATIONS;
 
 namespace RFMassHunterS
 {

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 using Biocius.BTIF;
 
+using OPERATIONS = RFMassHunterS.RFMassHunterS.OPERATIONS;
+
 namespace RFMassHunterS
 {
     /// <summary>
