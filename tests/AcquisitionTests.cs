@@ -26,11 +26,6 @@ namespace RFMassHunterS.Tests
             return Path.Combine(_station.DataDir, batch, name + ".d", "sample.txt");
         }
 
-        bool Ended()
-        {
-            return !_station.WorkListRunning() && _station.MassSpec.MassHunterBusy(out int busy) == 0 && busy == 0;
-        }
-
         [Fact]
         public void Set_sample_makes_the_batch_folder_or_stops_the_batch()
         {
@@ -61,7 +56,7 @@ namespace RFMassHunterS.Tests
             Assert.True(Station.WaitFor(() => File.Exists(SampleFile("Run", "S1"))));
             Assert.Equal(new[] { "Name=S1", "Position=A1", "Method=" + _station.MethodDir + "\\Sample.m", "Description=RapidFireSample" },
                 File.ReadAllLines(SampleFile("Run", "S1")));
-            Assert.True(Station.WaitFor(Ended));
+            Assert.True(Station.WaitFor(_station.Ended));
         }
 
         [Fact]
@@ -102,7 +97,7 @@ namespace RFMassHunterS.Tests
             _station.MassSpec.equilibrate();
 
             Assert.True(Station.WaitFor(() => _station.Status() == (int)ACQSTATUS.EQUILIBRATING));
-            Assert.True(Station.WaitFor(() => _station.Status() == (int)ACQSTATUS.EQUILIBRATE_COMPLETE && Ended()));
+            Assert.True(Station.WaitFor(() => _station.Status() == (int)ACQSTATUS.EQUILIBRATE_COMPLETE && _station.Ended()));
             Assert.Contains("Method=" + _station.MethodDir + "\\Equilibrate.m", File.ReadAllLines(SampleFile("equilibrate", "equilibrate")));
         }
 
@@ -111,7 +106,7 @@ namespace RFMassHunterS.Tests
         {
             _station.MassSpec.set_sample("Standby", "S1", "Sample.m");
             _station.MassSpec.RunWorkList();
-            Assert.True(Station.WaitFor(() => File.Exists(SampleFile("Standby", "S1")) && Ended()));
+            Assert.True(Station.WaitFor(() => File.Exists(SampleFile("Standby", "S1")) && _station.Ended()));
             Assert.True(Station.WaitFor(() => _station.Status() == (int)ACQSTATUS.EQUILIBRATE_COMPLETE));
 
             _station.MassSpec.standby();
@@ -126,7 +121,7 @@ namespace RFMassHunterS.Tests
             // trace, and the one after ends any: each disconnect ends one, on its own thread.
             _station.MassSpec.disconnect();
             _station.MassSpec.disconnect();
-            Assert.True(Station.WaitFor(() => _station.MassSpec.is_connected_mass_spec(out int ms) == 0 && ms == 0 && Ended()));
+            Assert.True(Station.WaitFor(() => !_station.MassSpecConnected() && _station.Ended()));
             Thread.Sleep(2500);
             _station.Connect();
 

@@ -57,7 +57,7 @@ namespace RFMassHunterS.Tests
         public void Connect_mass_spec_is_accepted_when_the_address_or_the_port_matches()
         {
             _station.Connect();
-            Func<bool> connected = () => _station.MassSpec.is_connected_mass_spec(out int ms) == 0 && ms == 1;
+            Func<bool> connected = _station.MassSpecConnected;
 
             _station.MassSpec.disconnect();
             Assert.True(Station.WaitFor(() => !connected()));
@@ -99,7 +99,7 @@ namespace RFMassHunterS.Tests
 
             _station.MassSpec.disconnect();
 
-            Assert.True(Station.WaitFor(() => _station.MassSpec.is_connected_mass_spec(out int ms) == 0 && ms == 0));
+            Assert.True(Station.WaitFor(() => !_station.MassSpecConnected()));
         }
     }
 }

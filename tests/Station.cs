@@ -109,7 +109,20 @@ namespace RFMassHunterS.Tests
             MassSpec.connect_rem_server("localhost", RapidFirePort);
             Assert.True(WaitFor(() => MassSpec.is_connected_rem_server(out int rem) == 0 && rem == 1));
             MassSpec.connect_mass_spec("localhost", RapidFirePort);
-            Assert.True(WaitFor(() => MassSpec.is_connected_mass_spec(out int ms) == 0 && ms == 1));
+            Assert.True(WaitFor(MassSpecConnected));
+        }
+
+        public bool MassSpecConnected()
+        {
+            MassSpec.is_connected_mass_spec(out int connected);
+            return connected == 1;
+        }
+
+        /// <summary>No worklist runs and the worker is idle.</summary>
+        public bool Ended()
+        {
+            MassSpec.MassHunterBusy(out int busy);
+            return busy == 0 && !WorkListRunning();
         }
 
         public int Status()
@@ -126,7 +139,7 @@ namespace RFMassHunterS.Tests
 
         public void Dispose()
         {
-            WaitFor(() => MassSpec.MassHunterBusy(out int busy) == 0 && busy == 0 && !WorkListRunning());
+            WaitFor(Ended);
             _controlSystem.StandardInput.Close();
             if (!_controlSystem.WaitForExit(5000))
                 _controlSystem.Kill();
