@@ -215,15 +215,14 @@ namespace RFMassHunterS
         public int connect_mass_spec(string ipaddr, int port)
         {
 
-            // Accepted when either the address or the port matches the stored remote server; only
-            // a call where both differ is rejected.
-            if (ipaddr == _sharedData.IPAddr || port == _sharedData.Port)
+            // Accepted only when both the address and the port match the stored remote server.
+            if (ipaddr == _sharedData.IPAddr && port == _sharedData.Port)
             {
                 _sharedData.AddOperation(OPERATIONS.ConnectMassSpec);
             }
             else
             {
-                log_msg("MassHunterS rejecting connection from: " + ipaddr + ", does not match current IPAddr:" + _sharedData.IPAddr);
+                log_msg("MassHunterS rejecting connection from: " + ipaddr + ":" + port + ", does not match current IPAddr:" + _sharedData.IPAddr + ":" + _sharedData.Port);
             }
 
             return 0;

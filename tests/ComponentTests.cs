@@ -54,7 +54,7 @@ namespace RFMassHunterS.Tests
         }
 
         [Fact]
-        public void Connect_mass_spec_is_accepted_when_the_address_or_the_port_matches()
+        public void Connect_mass_spec_is_accepted_only_when_the_address_and_the_port_match()
         {
             _station.Connect();
             Func<bool> connected = _station.MassSpecConnected;
@@ -62,14 +62,12 @@ namespace RFMassHunterS.Tests
             _station.MassSpec.disconnect();
             Assert.True(Station.WaitFor(() => !connected()));
             _station.MassSpec.connect_mass_spec("elsewhere", Station.RapidFirePort + 1);
+            _station.MassSpec.connect_mass_spec("elsewhere", Station.RapidFirePort);
+            _station.MassSpec.connect_mass_spec("localhost", Station.RapidFirePort + 1);
             Thread.Sleep(1000);
             Assert.False(connected());
 
-            _station.MassSpec.connect_mass_spec("elsewhere", Station.RapidFirePort);
-            Assert.True(Station.WaitFor(connected));
-            _station.MassSpec.disconnect();
-            Assert.True(Station.WaitFor(() => !connected()));
-            _station.MassSpec.connect_mass_spec("localhost", Station.RapidFirePort + 1);
+            _station.MassSpec.connect_mass_spec("localhost", Station.RapidFirePort);
             Assert.True(Station.WaitFor(connected));
 
             _station.MassSpec.get_instrument_name(out string name);
