@@ -33,12 +33,14 @@ namespace RFMassHunterS
                 List<string> comp_args = new List<string>(args);
 
                 // Any exception from startup, including a config or initialize failure thrown by
-                // the constructor, is swallowed here, so the process exits quietly.
+                // the constructor, ends the process with its message on standard error and exit code 1.
                 Component.main<RFMassHunterS>(comp_args);
 
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             { 
+                Console.Error.WriteLine(e.GetBaseException().Message);
+                Environment.ExitCode = 1;
             }
         }
 
