@@ -376,8 +376,12 @@ namespace RFMassHunterS
         public int GetLastError(out int ecode)
         {
             log_msg("GetLastError", (int)COMP_LOGLEVEL.INFO);
-            ecode = _sharedData.LastError;
-            _sharedData.LastError = 0;
+            // One lock over the read and the reset, so an error the worker stores in between is not lost.
+            lock (_sharedData)
+            {
+                ecode = _sharedData.LastError;
+                _sharedData.LastError = 0;
+            }
 
             return 0;
         }
