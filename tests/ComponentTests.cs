@@ -85,7 +85,8 @@ namespace RFMassHunterS.Tests
 
             Assert.True(Station.WaitFor(() => _station.Printed("RFMassHunterS:Task: ConnectMassSpecOp success", mark)));
             Assert.True(_station.Printed("RFMassHunterS:Task: Run ConnectMassSpec", mark));
-            Assert.True(_station.Printed("RFMassHunterS:MassHunter Busy called", mark));
+            // The busy line comes from the caller's thread, so it may be read after the worker's lines.
+            Assert.True(Station.WaitFor(() => _station.Printed("RFMassHunterS:MassHunter Busy called", mark)));
             // The engine states are logged at LOG_HIGH, above the component's level.
             Assert.False(_station.Printed("engine state", mark));
         }
