@@ -25,7 +25,7 @@ namespace RFMassHunterS
         /// The component runs on a single-threaded apartment thread, as COM interop with the
         /// instrument software expects.
         /// </summary>
-        [System.STAThreadAttribute()]
+        [STAThread]
         private static void Main(String[] args)
         {
             try
@@ -37,7 +37,7 @@ namespace RFMassHunterS
                 Component.main<RFMassHunterS>(comp_args);
 
             }
-            catch (System.Exception e)
+            catch (Exception e)
             { 
                 Console.Error.WriteLine(e.GetBaseException().Message);
                 Environment.ExitCode = 1;
@@ -86,7 +86,7 @@ namespace RFMassHunterS
             {
                 // Unreachable in practice: load_config throws on missing values and otherwise
                 // reports 0.
-                throw new System.Exception("RFMassHunterS Constructor -- Failed to load config file " + cfgname);
+                throw new Exception("RFMassHunterS Constructor -- Failed to load config file " + cfgname);
             }
 
             init_iserver(new BTIF.MassSpecIFS(_name, this));
@@ -97,7 +97,7 @@ namespace RFMassHunterS
 
             if (!initialize())
             {
-                throw new System.Exception("Failed to initialize");
+                throw new Exception("Failed to initialize");
             }
 
             // The component starts in STANDBY whether or not the instrument is connected;
@@ -171,7 +171,7 @@ namespace RFMassHunterS
             // e.g. "Missing cfg vals : BASE_DATA_DIR METHOD_DIRECTORY".
             if (missing != "")
             {
-                throw new System.Exception("Missing cfg vals : " + missing);
+                throw new Exception("Missing cfg vals : " + missing);
             }
 
             return 0;
