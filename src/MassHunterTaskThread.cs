@@ -23,7 +23,7 @@ namespace RFMassHunterS
     partial class MassHunterTaskThread
     {
         SharedData _sharedData = null;
-        Biocius.BTIF.MassSpecIF _server = null;
+        MassSpecIF _server = null;
 
         // create a copy of config information for Agilent methods
         string massSpecID = null;
@@ -51,7 +51,7 @@ namespace RFMassHunterS
         public MassHunterTaskThread(SharedData shared)
         {
             _sharedData = shared;
-            _server = new Biocius.BTIF.MassSpecIF();
+            _server = new MassSpecIF();
             _server.initialize("RFMassHunterS");
         }
 
@@ -142,8 +142,8 @@ namespace RFMassHunterS
         {
             bool result = true;
 
-            System.Array names = null;
-            System.Array values = null;
+            Array names = null;
+            Array values = null;
             _picLauncher.GetEngineStates(ref names, ref values);
             // The bounds come from the array itself because a COM SAFEARRAY need not be zero
             // based. The first engine not in "ENG_STARTED" ends the scan with false, so later
@@ -166,11 +166,11 @@ namespace RFMassHunterS
             bool success = false;
 
             log("Connect : try to create RemoteObject Factory RapidFireClient at " +
-                   ipaddr + ":" + port, Biocius.BTIF.IComponent_ENUMS.LOG_LEVEL.LOG_WARNING);
+                   ipaddr + ":" + port, LOG_LEVEL.LOG_WARNING);
      
             // remoting client
             if (RFClient == null)
-                RFClient = new Biocius.RemoteInterfaceFactory.RemoteInterfaceFactory(ipaddr, port.ToString());
+                RFClient = new RemoteInterfaceFactory(ipaddr, port.ToString());
             try
             {
                 if (RFClient == null)
@@ -232,8 +232,7 @@ namespace RFMassHunterS
                 case ACQ_ResourceState.ACQRS_STARTING:
                     // Waits in 200 ms steps for up to 30000 ms (150 polls) for the worklist engine
                     // to stop. EQUILIBRATE_COMPLETE is then reported even if the timeout ran out.
-                    int cnt;
-                    for (cnt = 0; _wklsEng != null && _wklsEng.IsRunning() && cnt<30000; cnt += 200)
+                    for (int cnt = 0; _wklsEng != null && _wklsEng.IsRunning() && cnt<30000; cnt += 200)
                     {
                         Thread.Sleep(200);
                     }
@@ -272,7 +271,7 @@ namespace RFMassHunterS
             log(CurrentMethodName(), LOG_LEVEL.LOG_HIGH);
         }
 
-        private void OnJobRunStart(object lWklBatchID, int lJobID, EnumJobType EnumJobType)
+        private void OnJobRunStart(object lWklBatchID, int lJobID, EnumJobType enumJobType)
         {
             log(CurrentMethodName(), LOG_LEVEL.LOG_HIGH);
         }
@@ -376,12 +375,10 @@ namespace RFMassHunterS
                     // Clears the error flag at the start of each traced sample, so the end of the
                     // trace reflects only this run.
                     _sharedData.MassHunterError = false;
-                    string tracedir = data;
-                    
                     log("starting MassHunter trace", LOG_LEVEL.LOG_WARNING);
                     try
                     {
-                        _mhTrace.StartTrace(tracedir);
+                        _mhTrace.StartTrace(data);
                     }
                     catch (Exception e)
                     {
@@ -417,7 +414,7 @@ namespace RFMassHunterS
                 sampleInfo.m_dEquilibrationTime = 0;
 
                 // set up one sample in the list and run it
-                _wdm.set_Sample((Object)0, nSampleID, ref sampleInfo);
+                _wdm.set_Sample(0, nSampleID, ref sampleInfo);
             }
 
         }
@@ -454,7 +451,7 @@ namespace RFMassHunterS
                     if (!_wklsEng.IsRunning())
                     {
                         // run the worklist
-                        _wklsEng.RunWorklist((object)_wdm);
+                        _wklsEng.RunWorklist(_wdm);
                         log("run worklist Operation started...", LOG_LEVEL.LOG_WARNING);
                     }
                     else
@@ -509,7 +506,7 @@ namespace RFMassHunterS
 
         private void StandbyOp()
         {
-            System.String cmd = "<ControlXML><Standby/></ControlXML>";
+            string cmd = "<ControlXML><Standby/></ControlXML>";
             // Needs a connected _acqEng. Exceptions propagate to ThreadMain, which logs them.
             _acqEng.DoDirectCommand(massSpecID, cmd);
         }
@@ -541,7 +538,7 @@ namespace RFMassHunterS
             {
                 // The per-worklist result is only logged. The return value is the engine's overall
                 // IsRunning state, and false if either call throws.
-                running = _wklsEng.IsThisWorklistRunning((Object)_wdm);
+                running = _wklsEng.IsThisWorklistRunning(_wdm);
                 log(" Is worklist running " + running, LOG_LEVEL.LOG_DEBUG);
                 running = _wklsEng.IsRunning();
                 log(" wcm.IsRunning() = " + running, LOG_LEVEL.LOG_DEBUG);
