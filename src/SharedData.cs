@@ -373,12 +373,12 @@ namespace RFMassHunterS
         {
             get
             {
-                bool trace = false;
+                bool error = false;
                 lock (this)
                 {
-                    trace = _masshunter_error;
+                    error = _masshunter_error;
                 }
-                return trace;
+                return error;
             }
 
             set
