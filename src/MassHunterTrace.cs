@@ -32,10 +32,9 @@ namespace RFMassHunterS
                     oldPath = path;
 
                 // Replace invalid characters with empty strings.
-                string sortable;
                 // Sortable timestamp without dashes or colons, e.g. 2020-01-02T03:04:05 becomes
                 // 20200102T030405.
-                sortable = Regex.Replace(DateTime.Now.ToString("s"), "[-:]", "");
+                string sortable = Regex.Replace(DateTime.Now.ToString("s"), "[-:]", "");
 
                 path = dir + "\\MassHunter_trace_" + sortable + ".log";
 
